@@ -7,6 +7,15 @@ using VrdWpfControlsLibrary;
 
 namespace VRD_Control
 {
+    public partial class VrdControlLicenseWindow : Window
+    {
+        public VrdControlLicenseWindow(VrdWpfControlsLibrary.License license)
+        {
+            InitializeComponent();
+            DataContext = new LicenseViewModel(license);
+        }
+    }
+
     /// <summary>
     /// Binding source for the licence window.
     /// </summary>

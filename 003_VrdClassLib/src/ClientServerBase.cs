@@ -211,7 +211,7 @@ namespace VrdClassLib
             mfs = default;
 
             //wait for answer
-            if (!readMessageFromServer(out var message))
+            if (!readMessageFromServer(out string? message))
             { return false; }
 
             if (JsonMessageSerializer.Deserialize(message, out mfs))

@@ -137,8 +137,8 @@ namespace VrdClassLib
             }
             byte[] answer;
             bool getAnswer = SendReadCmd(READ_TIME_OUT, sendCmdConfigArray, out answer);
-            // Success is reported only when the answer's first byte is not the SET_CONFIG code.
-            if (!getAnswer || answer[0] == (byte)DeviceCMD.CMD.SET_CONFIG) return false;
+            // Success is reported only when the answer's first byte is the SET_CONFIG echo.
+            if (!getAnswer || answer[0] != (byte)DeviceCMD.CMD.SET_CONFIG) return false;
             return true;
         }
 

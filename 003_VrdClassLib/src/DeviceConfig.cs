@@ -75,10 +75,9 @@ namespace VrdClassLib
                     }
                     catch
                     {
-                        // After the first 0x0A, later 0x0A bytes in the field decode the same
-                        // prefix again, because len stops growing.
-                        break;
                     }
+                    // The string ends at the first 0x0A.
+                    break;
                 }
                 else len++;
             }
@@ -95,8 +94,8 @@ namespace VrdClassLib
                     }
                     catch
                     {
-                        break;
                     }
+                    break;
                 }
                 else len++;
             }
@@ -113,8 +112,8 @@ namespace VrdClassLib
                     }
                     catch
                     {
-                        break;
                     }
+                    break;
                 }
                 else len++;
             }
@@ -131,8 +130,8 @@ namespace VrdClassLib
                     }
                     catch
                     {
-                        break;
                     }
+                    break;
                 }
                 else len++;
             }
@@ -149,8 +148,8 @@ namespace VrdClassLib
                     }
                     catch
                     {
-                        break;
                     }
+                    break;
                 }
                 else len++;
             }

@@ -439,7 +439,7 @@ namespace VrdClassLib
             else if (packType == 0x40)
             {
                 packInterface = "J1708 = ";
-                for (int i = 0; i < len; i++)
+                for (int i = 0; i < len - 1; i++)
                 {
                     buf.Append(buffer[i + 1].ToString("X2") + " ");
                 }

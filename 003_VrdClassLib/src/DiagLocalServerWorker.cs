@@ -73,7 +73,8 @@ namespace VrdClassLib
             {
                 tcpClient?.Close();
                 Stop();
-                return;
+                // The session loop ends here, as Stop has cancelled it.
+                throw;
             }
 
             tcpClient.ReceiveTimeout = 10000;
@@ -90,9 +91,12 @@ namespace VrdClassLib
 
             while (recieved < toRecieve)
             {
-                // If the peer closes, Receive returns 0, so this loop keeps spinning until the
-                // socket receive timeout throws.
-                recieved += tcpClient.Receive(comportWorker.DataFromVehBuffer, recieved, 13 - recieved, SocketFlags.None);
+                // If the peer closes, Receive returns 0: the peer is lost, and the session loop
+                // closes it and waits for the next connection.
+                int count = tcpClient.Receive(comportWorker.DataFromVehBuffer, recieved, 13 - recieved, SocketFlags.None);
+                if (count == 0)
+                    throw new Exception();
+                recieved += count;
             }
 
             var ser = Encoding.ASCII.GetString(comportWorker.DataFromVehBuffer, 5, 8);

@@ -102,10 +102,10 @@ namespace VrdClassLib
 
 		public static Dictionary<CAN_BAUD, string> CanBaudrateDict = new Dictionary<CAN_BAUD, string>
         {
-            {CAN_BAUD._125_kbit, "125"},
-            {CAN_BAUD._250_kbit, "250"},
-            {CAN_BAUD._500_kbit, "500"},
-            {CAN_BAUD._1000_kbit, "1000"},
+            {CAN_BAUD.CAN_BAUDRATE_125, "125"},
+            {CAN_BAUD.CAN_BAUDRATE_250, "250"},
+            {CAN_BAUD.CAN_BAUDRATE_500, "500"},
+            {CAN_BAUD.CAN_BAUDRATE_1000, "1000"},
         };
     }
 }

@@ -24,6 +24,7 @@ namespace VrdClassLib
         private bool cancelToken;
         private FileStream fs;
         private StreamWriter sw;
+        private Task loggingTask;
 
         public LogFileWriter(string directory, string fileNamePrefix)
         {
@@ -52,7 +53,7 @@ namespace VrdClassLib
             Directory.CreateDirectory(logDirectory);
             sb = new StringBuilder(4096);
             cancelToken = false;
-            Task.Run(() =>
+            loggingTask = Task.Run(() =>
             {
                 loggingThread();
             });
@@ -62,19 +63,19 @@ namespace VrdClassLib
         {
             lock (sb)
             {
-                // No line break is added, so callers must end each message with their own newline.
+                // Each entry is one line.
                 sb.Append(DateTime.Now.ToString("dd.MM.yyyy_HH:mm:ss.fff") + " > ");
-                sb.Append(logMessage);
+                sb.AppendLine(logMessage);
             }
         }
 
         /// <summary>
-        /// The loop only notices this flag after its next sleep, so up to 250 ms of logging can
-        /// still happen.
+        /// Waits until the logging task has written what was appended and closed the file.
         /// </summary>
         public void StopLogging()
         {
             cancelToken = true;
+            loggingTask?.Wait();
         }
 
         private void loggingThread()
@@ -157,6 +158,18 @@ namespace VrdClassLib
                     System.Threading.Thread.Sleep(250);
                 }
             }
+
+            // What is left when logging stops is written, and the file closed.
+            try
+            {
+                lock (sb)
+                {
+                    sw.Write(sb.ToString());
+                    sb.Clear();
+                }
+                sw.Close();
+            }
+            catch { }
         }
 
         private void stop()

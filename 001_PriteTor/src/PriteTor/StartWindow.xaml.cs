@@ -6,9 +6,21 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using SoftwareUpdaterLib;
+using VrdWpfControlsLibrary;
 
 namespace PriteTor
 {
+    public partial class StartWindow : Window
+    {
+        public StartWindow()
+        {
+            InitializeComponent();
+            var mainVM = new MainVM();
+            mainVM.CloseWindow = Close;
+            DataContext = mainVM;
+        }
+    }
+
     class MainVM : INPC
     {
         enum Stage
@@ -135,6 +147,7 @@ namespace PriteTor
                 model = new Model();
                 await Task.Run(() => model.CheckFiles());
                 stage = Stage.Downloading;
+                StatusStr = StagesDescription[stage];
                 result = await Task.Run(() => model.CheckForUpdates());
                 if (!result)
                 {
@@ -142,6 +155,8 @@ namespace PriteTor
                 }
                 else
                 {
+                    stage = Stage.Updating;
+                    StatusStr = StagesDescription[stage];
                     result = await Task.Run(() => model.UpdateFiles());
                 }
             } catch { }

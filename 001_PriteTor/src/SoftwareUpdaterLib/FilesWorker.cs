@@ -98,7 +98,14 @@ namespace SoftwareUpdaterLib
 
         public void Clean(FileHandler[] fhFromServer, string mainDirectory)
         {
-
+            foreach (string s in Directory.GetFiles(mainDirectory))
+            {
+                string fileName = Path.GetFileName(s);
+                if (!fhFromServer.Any(fh => fh.FileName == fileName))
+                {
+                    File.Delete(s);
+                }
+            }
         }
 
 

@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using VrdDevice;
+
+namespace Tests
+{
+    static class TestHelpers
+    {
+        // Every test runs in one new temp folder: PriteTor's Control and the library's log folders land there.
+        [ModuleInitializer]
+        internal static void UseTempFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "vrd-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Directory.SetCurrentDirectory(folder);
+        }
+
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs)
+                {
+                    return false;
+                }
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+    }
+
+    // Two linked pseudo-terminals from socat: what one end writes, the other reads.
+    sealed class SocatPair : IDisposable
+    {
+        private readonly Process socat;
+        private VrdDeviceStub device;
+
+        public SocatPair()
+        {
+            var name = Path.Combine(Path.GetTempPath(), "vrd-" + Guid.NewGuid().ToString("N"));
+            DevicePath = name + "-device";
+            PortPath = name + "-port";
+            socat = Process.Start("socat", $"pty,raw,echo=0,link={DevicePath} pty,raw,echo=0,link={PortPath}");
+            if (!TestHelpers.WaitFor(() => File.Exists(DevicePath) && File.Exists(PortPath)))
+            {
+                throw new InvalidOperationException("socat made no pair");
+            }
+        }
+
+        public string DevicePath { get; }
+        public string PortPath { get; }
+
+        // The stand-in adapter on the device end.
+        public SocatPair WithDevice(string serial)
+        {
+            device = new VrdDeviceStub(serial);
+            device.Start(DevicePath);
+            return this;
+        }
+
+        public void Dispose()
+        {
+            device?.Stop();
+            socat.Kill();
+            socat.WaitForExit();
+        }
+    }
+}
