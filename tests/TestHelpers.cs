@@ -16,6 +16,8 @@ namespace Tests
             var folder = Path.Combine(Path.GetTempPath(), "vrd-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Directory.SetCurrentDirectory(folder);
+            // The library keeps endless loops on pool threads; the stand-ins must not wait behind them.
+            ThreadPool.SetMinThreads(64, 64);
         }
 
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
@@ -38,6 +40,8 @@ namespace Tests
     {
         private readonly Process socat;
         private VrdDeviceStub device;
+
+        public VrdDeviceStub Device => device;
 
         public SocatPair()
         {

@@ -32,7 +32,16 @@ namespace VrdClassLibExample
 
             var comportWorker = new DiagComportWorker();
             comportWorker.LogMes = Console.WriteLine;
-            comportWorker.OnConnectionStatusChanged += status => Console.WriteLine("Adapter connected: " + status);
+            byte[] startCommand = Convert.FromHexString(args[4]);
+            comportWorker.OnConnectionStatusChanged += status =>
+            {
+                Console.WriteLine("Adapter connected: " + status);
+                // The session starts once the adapter is connected.
+                if (status)
+                {
+                    comportWorker.StartDiagSessionUsb(startCommand);
+                }
+            };
 
             var parser = new DiagDataParser();
             parser.OnNewPingData += ping => Console.WriteLine("Ping: " + ping + " ms");
@@ -49,7 +58,6 @@ namespace VrdClassLibExample
                 Console.WriteLine("Cannot listen on " + args[1] + ":" + args[2]);
                 return;
             }
-            comportWorker.StartDiagSessionUsb(Convert.FromHexString(args[4]));
             Console.WriteLine("Relaying, Enter stops");
             Console.ReadLine();
 

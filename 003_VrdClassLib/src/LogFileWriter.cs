@@ -80,7 +80,8 @@ namespace VrdClassLib
 
         private void loggingThread()
         {
-            while (!cancelToken)
+            // Runs at least once, so a StopLogging right after StartLogging still gets its file.
+            do
             {
                 // The ISO timestamp has its colons replaced so the name is a valid Windows file
                 // name; every rollover opens a new file.
@@ -157,7 +158,7 @@ namespace VrdClassLib
                     // Sleeping outside the lock lets AppendLog add text between writes.
                     System.Threading.Thread.Sleep(250);
                 }
-            }
+            } while (!cancelToken);
 
             // What is left when logging stops is written, and the file closed.
             try
