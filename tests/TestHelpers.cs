@@ -39,9 +39,6 @@ namespace Tests
     sealed class SocatPair : IDisposable
     {
         private readonly Process socat;
-        private VrdDeviceStub device;
-
-        public VrdDeviceStub Device => device;
 
         public SocatPair()
         {
@@ -57,18 +54,19 @@ namespace Tests
 
         public string DevicePath { get; }
         public string PortPath { get; }
+        public VrdDeviceStub Device { get; private set; }
 
         // The stand-in adapter on the device end.
         public SocatPair WithDevice(string serial)
         {
-            device = new VrdDeviceStub(serial);
-            device.Start(DevicePath);
+            Device = new VrdDeviceStub(serial);
+            Device.Start(DevicePath);
             return this;
         }
 
         public void Dispose()
         {
-            device?.Stop();
+            Device?.Stop();
             socat.Kill();
             socat.WaitForExit();
         }

@@ -43,7 +43,7 @@ namespace VrdDevice
             {
                 while (true)
                 {
-                    if (serialPort.ReadByte() != FRAME_START)
+                    if (readByte() != FRAME_START)
                     {
                         continue;
                     }
