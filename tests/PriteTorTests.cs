@@ -45,6 +45,7 @@ namespace Tests
             Directory.CreateDirectory(serverFolder);
             File.WriteAllText(Path.Combine(serverFolder, "changed.dll"), "new version");
             File.WriteAllText(Path.Combine(serverFolder, "missing.dll"), "added");
+            File.WriteAllText(Path.Combine(serverFolder, "empty.dat"), "");
             File.Copy(Path.Combine(controlDirectory, controlProgram), Path.Combine(serverFolder, controlProgram), true);
             var programWritten = File.GetLastWriteTimeUtc(Path.Combine(controlDirectory, controlProgram));
             var server = startServer(serverFolder);
@@ -64,6 +65,7 @@ namespace Tests
 
             Assert.Equal("new version", File.ReadAllText(Path.Combine(controlDirectory, "changed.dll")));
             Assert.Equal("added", File.ReadAllText(Path.Combine(controlDirectory, "missing.dll")));
+            Assert.Equal(0, new FileInfo(Path.Combine(controlDirectory, "empty.dat")).Length);
             Assert.Equal(programWritten, File.GetLastWriteTimeUtc(Path.Combine(controlDirectory, controlProgram)));
             Assert.False(Directory.Exists(Path.Combine(controlDirectory, "temp")));
             Assert.Equal("ran\n", File.ReadAllText(Path.Combine(controlDirectory, "mark")));

@@ -17,6 +17,7 @@ namespace Tests
         const string adapterSerial = "VRD00001";
         const string peerSerial = "PEER0001";
         static readonly byte[] frame = { 0x99, 0x03, 0x10, 0xAC, 0x01, 0x02, 0x03 };
+        static readonly byte[] secondFrame = { 0x99, 0x03, 0x10, 0xAC, 0x04, 0x05, 0x06 };
         static readonly byte[] badFrame = { 0x99, 0x03, 0x10, 0x00, 0x0A, 0x0B, 0x0C };
 
         // A TCP peer that keeps everything it receives.
@@ -140,6 +141,15 @@ namespace Tests
                 Assert.True(peer.Relays(frame));
                 Assert.Equal(-1, peer.IndexOf(new byte[] { 0x0A, 0x0B, 0x0C }));
                 Assert.True(TestHelpers.WaitFor(() => peer.IndexOf(new byte[] { 0x99, 0x06, 0x80, 0x1F, DeviceCMD.PING }) >= 0));
+            }
+            Assert.True(TestHelpers.WaitFor(() => !server.IsConencted));
+            // The next peer's first frame, sent once, is relayed too.
+            using (var peer = new Peer(port))
+            {
+                peer.Send(handshake(peerSerial));
+                Assert.True(TestHelpers.WaitFor(() => server.IsConencted));
+                peer.Send(secondFrame);
+                Assert.True(TestHelpers.WaitFor(() => peer.IndexOf(secondFrame) >= 0));
             }
             server.Stop();
             comport.StopDiagSession();

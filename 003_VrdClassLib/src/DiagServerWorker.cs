@@ -150,7 +150,7 @@ namespace VrdClassLib
 
                     onConnectionStatusChanged?.Invoke(true);
 
-                    tcpClient.BeginReceive(rxBuffer, 0, DiagComportWorker.Buflen, SocketFlags.None, new AsyncCallback(ReceiveCallback), tcpClient);
+                    tcpClient.BeginReceive(rxBuffer, rxPointer, DiagComportWorker.Buflen - rxPointer, SocketFlags.None, new AsyncCallback(ReceiveCallback), tcpClient);
 
                     while (!cancelToken && isConnected)
                     {

@@ -91,7 +91,7 @@ namespace PriteTor
             int bytesRead;
             int totalRead = 0;
 
-            do
+            while (totalRead < fileArr.Length)
             {
                 bytesRead = socket.Receive(fileArr, totalRead, fileArr.Length - totalRead, SocketFlags.None);
 
@@ -102,7 +102,6 @@ namespace PriteTor
 
                 totalRead += bytesRead;
             }
-            while (totalRead < fileArr.Length);
 
             if (totalRead > fileArr.Length)
             {
