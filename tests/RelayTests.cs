@@ -32,9 +32,9 @@ namespace Tests
                 Task.Run(read);
             }
 
-            public Peer(int port) : this(new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            // Connected before the reading starts.
+            public Peer(int port) : this(new TcpClient("127.0.0.1", port).Client)
             {
-                socket.Connect(IPAddress.Loopback, port);
             }
 
             public bool Closed { get; private set; }
