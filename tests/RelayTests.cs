@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -158,6 +159,39 @@ namespace Tests
             Assert.True(TestHelpers.WaitFor(() => !comport.IsConnected, 8000));
             Assert.Equal(new[] { true, false }, statuses);
             Assert.Contains("Copmport > Try to connect to " + pair.PortPath, log);
+            comport.SetComport("");
+        }
+
+        [Fact]
+        public void PeerLostWithASendInFlightLeavesTheNextPeerServed()
+        {
+            using var pair = new SocatPair().WithDevice(adapterSerial);
+            var comport = startSession(pair, new List<bool>(), new List<string>());
+            var server = new DiagLocalServerWorker();
+            int port = freePort();
+            Assert.True(server.Start("127.0.0.1", port, comport, peerSerial));
+
+            // A peer that reads nothing, sent more adapter traffic than the send buffers hold.
+            var stalled = new TcpClient { ReceiveBufferSize = 4096 };
+            stalled.Connect("127.0.0.1", port);
+            stalled.Client.Send(handshake(peerSerial));
+            Assert.True(TestHelpers.WaitFor(() => server.IsConencted));
+            using (var device = new FileStream(pair.DevicePath, FileMode.Open, FileAccess.Write))
+            {
+                device.Write(Enumerable.Repeat(secondFrame, 60000).SelectMany(b => b).ToArray());
+            }
+            Thread.Sleep(500);
+            stalled.LingerState = new LingerOption(true, 0);
+            stalled.Close();
+            Assert.True(TestHelpers.WaitFor(() => !server.IsConencted));
+
+            using (var peer = new Peer(port))
+            {
+                peer.Send(handshake(peerSerial));
+                Assert.True(TestHelpers.WaitFor(() => server.IsConencted));
+                Assert.True(peer.Relays(frame));
+            }
+            server.Stop();
             comport.SetComport("");
         }
 

@@ -105,6 +105,9 @@ namespace VrdClassLib
             // session loop replaces it.
             tcpClient?.Close();
             tcpClient = null;
+            // The deadline restarts before the loss shows in isConnected, which the timeout
+            // checkers poll.
+            conenctionTimeout = (long)(DateTime.Now.Ticks / (decimal)10000) + CONNECTION_TIMEOUT;
             isConnected = false;
             someEvent.Set();
 
@@ -146,6 +149,8 @@ namespace VrdClassLib
                     // The first ping and keep-alive are held back 2.5 s after a session starts.
                     pingTime = (long)(DateTime.Now.Ticks / (decimal)10000) + 2500;
                     sendPingTime = (long)(DateTime.Now.Ticks / (decimal)10000) + 2500;
+                    // A send or keep-alive lost with the last peer is not waited for.
+                    isSendInProcess = pingFlag = false;
                     isConnected = true;
 
                     onConnectionStatusChanged?.Invoke(true);
@@ -240,8 +245,6 @@ namespace VrdClassLib
 
                     // After a lost session, the connection timeout restarts and there is a 250 ms
                     // pause before the next prepareSession. The pause ends early on cancel.
-                    conenctionTimeout = (long)(DateTime.Now.Ticks / (decimal)10000) + CONNECTION_TIMEOUT;
-
                     var postTime = (long)(DateTime.Now.Ticks / (decimal)10000) + 250;
 
                     while ((long)(DateTime.Now.Ticks / (decimal)10000) < postTime)
