@@ -2,6 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
 using PriteTor;
 using SoftwareUpdaterLib;
 using UpdateServer;
@@ -69,6 +74,40 @@ namespace Tests
             Assert.Equal(programWritten, File.GetLastWriteTimeUtc(Path.Combine(controlDirectory, controlProgram)));
             Assert.False(Directory.Exists(Path.Combine(controlDirectory, "temp")));
             Assert.Equal("ran\n", File.ReadAllText(Path.Combine(controlDirectory, "mark")));
+        }
+
+        [Fact]
+        public void FileNotMatchingItsListedHashIsNotInstalled()
+        {
+            prepareControl();
+            File.WriteAllText(Path.Combine(controlDirectory, "changed.dll"), "old");
+            // A server whose file came in other than it listed it.
+            var listed = new FileHandler { FileName = "changed.dll", FileActualSize = 11, Hash = MD5.HashData(Encoding.ASCII.GetBytes("new version")) };
+            var listener = new TcpListener(IPAddress.Loopback, IP_ADRESSES.ServerPort);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using var client = listener.AcceptSocket();
+                var reader = new StreamReader(new NetworkStream(client));
+                reader.ReadLine();
+                client.Send(MessageConverter.SerializeMessage(new MessageFromServer { FileHandlerArr = new[] { listed } }));
+                reader.ReadLine();
+                client.Send(Encoding.ASCII.GetBytes("new versioN"));
+            });
+            try
+            {
+                var model = new Model();
+                model.CheckFiles();
+                Assert.True(model.CheckForUpdates());
+                Assert.Throws<InvalidDataException>(() => model.UpdateFiles());
+                model.StopServer();
+            }
+            finally
+            {
+                listener.Stop();
+            }
+
+            Assert.Equal("old", File.ReadAllText(Path.Combine(controlDirectory, "changed.dll")));
         }
 
         [Fact]

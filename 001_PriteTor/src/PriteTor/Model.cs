@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using SoftwareUpdaterLib;
 
 namespace PriteTor
@@ -40,6 +42,11 @@ namespace PriteTor
             foreach (var fh in fhDiffArr)
             {
                 var fileBytes = server.DownloadFileFromServer(fh);
+                // A file whose bytes differ from the hash the server announced is not installed.
+                if (!MD5.HashData(fileBytes).SequenceEqual(fh.Hash))
+                {
+                    throw new InvalidDataException(fh.FileName);
+                }
                 filesProvider.WriteFileToTempFolder(pathToTemp, fh, fileBytes);
             }
             filesProvider.ReplaceFilesFromTemp(pathToTemp, controlDirectory);

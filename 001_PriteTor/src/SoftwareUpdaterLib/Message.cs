@@ -13,13 +13,13 @@ namespace SoftwareUpdaterLib
     {
         public static TMes DeserializeMessage<TMes>(byte[] buf, int index, int count)
         {
-            var jsonString = Encoding.ASCII.GetString(buf, index, count);
+            var jsonString = Encoding.UTF8.GetString(buf, index, count);
             return JsonConvert.DeserializeObject<TMes>(jsonString);
         }
         public static byte[] SerializeMessage<TMes>(TMes mesObj)
         {
             string jsonMessage = JsonConvert.SerializeObject(mesObj) + "\r\n";
-            byte[] bytesArray = Encoding.ASCII.GetBytes(jsonMessage);
+            byte[] bytesArray = Encoding.UTF8.GetBytes(jsonMessage);
             return bytesArray;
 
         }
