@@ -73,6 +73,10 @@ namespace Tests
             Assert.Equal((written.conn_type, written.apn_auto, written.apn_name, written.apn_login, written.apn_pass, written.wifi_ssid, written.wifi_pass, written.port),
                 (read.conn_type, read.apn_auto, read.apn_name, read.apn_login, read.apn_pass, read.wifi_ssid, read.wifi_pass, read.port));
             Assert.Equal(written.server_ip, read.server_ip);
+
+            // A string that fills its whole field leaves no room for its terminator.
+            written.wifi_ssid = new string('s', DeviceConfig.wifi_ssid_size);
+            Assert.False(worker.SetConfig(written));
         }
 
         [Fact]

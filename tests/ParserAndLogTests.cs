@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using VrdClassLib;
 using Xunit;
 using static VrdClassLib.DiagDataParser;
@@ -92,11 +93,19 @@ namespace Tests
                 (PACK_SENDER.veh, 0x01, "KLN_2", "5BAUD_INIT: bit#3 val=1"),
                 (PACK_SENDER.veh, 0x10, "CAN_1", "7E0:03:02010D"),
                 (PACK_SENDER.veh, 0x20, "CAN_2", "18DB33F1:02:AABB"),
-                (PACK_SENDER.veh, 0x40, "J1708 = ", "80 81 "),
+                (PACK_SENDER.veh, 0x40, "J1708 = ", "AA 80 81 "),
                 (PACK_SENDER.veh, 0x80, "+IGNI", "ON"),
             }, vehEntries.Take(7));
             Assert.Equal(new[] { "+PING", "+PING" }, vehEntries.Skip(7).Select(e => e.Item3));
             Assert.Contains((PACK_SENDER.vci, (byte)0x10, "CAN_1", "7E0:01:41"), logger.Entries);
+
+            // Without a logger the same traffic is parsed to the end.
+            var unlogged = new DiagDataParser();
+            bool unloggedStopped = false;
+            unlogged.stopDiagCmdReceived += () => unloggedStopped = true;
+            unlogged.StartParsing(buffers, null);
+            Assert.True(TestHelpers.WaitFor(() => unloggedStopped));
+            unlogged.Stop();
         }
 
         [Fact]
@@ -108,11 +117,43 @@ namespace Tests
             logger.AppendLog(PACK_SENDER.vci, 0x10, "CAN_1", "7E0:01:41");
             logger.Stop();
 
-            var folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\VRDControl\\logs";
-            var lines = File.ReadAllLines(new DirectoryInfo(folder).GetFiles().OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
+            var lines = File.ReadAllLines(newestPacketLog());
             Assert.Equal(2, lines.Length);
             Assert.Matches(@"^Veh > \d\d:\d\d:\d\d\.\d{3} > KLN_2 = 3 = 11 22 33 $", lines[0]);
             Assert.Matches(@"^VCi > \d\d:\d\d:\d\d\.\d{3} > CAN_1 = 7E0:01:41$", lines[1]);
+
+            // Started again, it writes only what came after.
+            logger.Start();
+            logger.AppendLog(PACK_SENDER.veh, 0x10, "CAN_1", "7E0:01:42");
+            logger.Stop();
+            Assert.EndsWith("7E0:01:42", Assert.Single(File.ReadAllLines(newestPacketLog())));
+        }
+
+        static readonly string packetLogFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\VRDControl\\logs";
+
+        static string newestPacketLog() => new DirectoryInfo(packetLogFolder).GetFiles().OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+
+        [Fact]
+        public void PacketLogOnAFullDiskStops()
+        {
+            Directory.CreateDirectory(packetLogFolder);
+            // The log file names of the next seconds lead to a full disk.
+            var names = Enumerable.Range(0, 5).Select(s => Path.Combine(packetLogFolder, DateTime.Now.AddSeconds(s).ToString("dd.MM.yyyy HH-mm-ss") + ".txt")).ToList();
+            names.ForEach(name => { File.Delete(name); File.CreateSymbolicLink(name, "/dev/full"); });
+            try
+            {
+                var logger = new LogWriterToFile();
+                logger.Start();
+                for (int i = 0; i < 2000; i++)
+                {
+                    logger.AppendLog(PACK_SENDER.veh, 0x01, "KLN_2", "1 = " + i);
+                }
+                Assert.True(Task.Run(logger.Stop).Wait(5000));
+            }
+            finally
+            {
+                names.ForEach(File.Delete);
+            }
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace Tests
                 out bool pJ1708, out bool j1708No, out bool p1, out bool p3, out bool p8, out bool ignNo);
             Assert.Equal((can2_11_3, can2_9_1, can2_12_13, j1708, !j1708), (p11_3, p9_1, p12_13, pJ1708, j1708No));
             Assert.Equal((ign_1, ign_3, ign_8, !(ign_1 || ign_3 || ign_8)), (p1, p3, p8, ignNo));
-            Assert.Equal(!(can2_11_3 || can2_9_1 || can2_12_13 || j1708), can2No);
+            Assert.Equal(!(can2_11_3 || can2_9_1 || can2_12_13), can2No);
         }
 
         [Fact]

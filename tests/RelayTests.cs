@@ -163,6 +163,27 @@ namespace Tests
         }
 
         [Fact]
+        public void AdapterLostInASessionIsReportedOnce()
+        {
+            var pair = new SocatPair().WithDevice(adapterSerial);
+            var commands = new List<string>();
+            pair.Device.Log = command => { lock (commands) commands.Add(command); };
+            var statuses = new List<bool>();
+            var comport = startSession(pair, statuses, new List<string>());
+            Assert.True(TestHelpers.WaitFor(() => { lock (commands) return commands.Contains("command 0x0B"); }));
+            // The adapter's answer is read and the session runs.
+            Thread.Sleep(500);
+
+            // The read fails and closes the port; the session loop then ends.
+            pair.Dispose();
+            Assert.True(TestHelpers.WaitFor(() => !comport.IsConnected));
+            comport.StopDiagSession();
+            Thread.Sleep(500);
+            Assert.Equal(new[] { true, false }, statuses);
+            comport.SetComport("");
+        }
+
+        [Fact]
         public void PeerLostWithASendInFlightLeavesTheNextPeerServed()
         {
             using var pair = new SocatPair().WithDevice(adapterSerial);

@@ -169,9 +169,8 @@ namespace VrdClassLib
         //creates SET_CONFIG command array from config
         public static bool CreateConfigArray(DeviceConfig config, out byte[] sendCmdConfigArray)
         {
-            // Strings longer than their field make Array.Copy or the terminator write throw or
-            // spill past the field. Only overflow past the whole array is caught, and it returns
-            // false.
+            // A string must leave room in its field for its 0x0A terminator; one that does not
+            // returns false.
             sendCmdConfigArray = null;
             byte[] data = new byte[CONFIG_LENGTH];
             data[(int)Offset.conn_type] = config.conn_type;
@@ -179,24 +178,29 @@ namespace VrdClassLib
             try
             {
                 byte[] str = Encoding.ASCII.GetBytes(config.apn_name);
+                if (str.Length >= apn_name_size) return false;
                 Array.Copy(str, 0, data, (int)Offset.apn_name, str.Length);
                 // Each string ends with 0x0A, the marker the reader looks for; the rest of the
                 // field stays zero.
                 data[(int)Offset.apn_name + str.Length] = 0x0A;
 
                 str = Encoding.ASCII.GetBytes(config.apn_login);
+                if (str.Length >= apn_login_size) return false;
                 Array.Copy(str, 0, data, (int)Offset.apn_login, str.Length);
                 data[(int)Offset.apn_login + str.Length] = 0x0A;
 
                 str = Encoding.ASCII.GetBytes(config.apn_pass);
+                if (str.Length >= apn_pass_size) return false;
                 Array.Copy(str, 0, data, (int)Offset.apn_pass, str.Length);
                 data[(int)Offset.apn_pass + str.Length] = 0x0A;
 
                 str = Encoding.ASCII.GetBytes(config.wifi_ssid);
+                if (str.Length >= wifi_ssid_size) return false;
                 Array.Copy(str, 0, data, (int)Offset.wifi_ssid, str.Length);
                 data[(int)Offset.wifi_ssid + str.Length] = 0x0A;
 
                 str = Encoding.ASCII.GetBytes(config.wifi_pass);
+                if (str.Length >= wifi_pass_size) return false;
                 Array.Copy(str, 0, data, (int)Offset.wifi_pass, str.Length);
                 data[(int)Offset.wifi_pass + str.Length] = 0x0A;
             }

@@ -219,8 +219,9 @@ namespace VrdClassLib
                 if (sessionStarted)
                 {
                     sessionStarted = false;
-                    // The stop frames are sent three times, but nothing checks for an answer.
-                    for (int i = 0; i < 3; i++)
+                    // The stop frames are sent three times, but nothing checks for an answer. A port
+                    // that is closed, or closes on a failed write, gets no more.
+                    for (int i = 0; i < 3 && IsConnected; i++)
                     {
                         if (!deviceComportWorker.Write(DeviceCMD.CMD_IGNITION_OFF, 0, DeviceCMD.CMD_IGNITION_OFF.Length) ||
                         !deviceComportWorker.Write(DeviceCMD.CMD_STOP_DIAG, 0, DeviceCMD.CMD_STOP_DIAG.Length))

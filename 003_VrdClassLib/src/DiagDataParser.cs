@@ -168,7 +168,7 @@ namespace VrdClassLib
                                 {
                                     var Type = (byte)((tx_rw & 0x08) == 0 ? tx_rw : tx_rw & 0x07);
                                     parseData(tx_rw, dataLenTx, dataArrTx, out string packInterface, out string packData);
-                                    diagDataLogger.AppendLog(PACK_SENDER.veh, Type, packInterface, packData);
+                                    diagDataLogger?.AppendLog(PACK_SENDER.veh, Type, packInterface, packData);
                                 }
                                 parseStepTx = 0;
                             }
@@ -213,7 +213,7 @@ namespace VrdClassLib
 
                             if (NeedToLog)
                             {
-                                diagDataLogger.AppendLog(PACK_SENDER.veh, (byte)PACK_TYPE.SYSTEM, "+IGNI", ign_state ? "ON" : "OFF");
+                                diagDataLogger?.AppendLog(PACK_SENDER.veh, (byte)PACK_TYPE.SYSTEM, "+IGNI", ign_state ? "ON" : "OFF");
                             }
 
                             parseStepTx = 0;
@@ -249,7 +249,7 @@ namespace VrdClassLib
 
                                 if (NeedToLog)
                                 {
-                                    diagDataLogger.AppendLog(PACK_SENDER.veh, (byte)PACK_TYPE.SYSTEM, "+PING", timeDiff.ToString());
+                                    diagDataLogger?.AppendLog(PACK_SENDER.veh, (byte)PACK_TYPE.SYSTEM, "+PING", timeDiff.ToString());
                                 }
 
                                 // During the first ten samples, the raw value is reported instead
@@ -313,12 +313,17 @@ namespace VrdClassLib
                             break;
 
                         case 3: // check summ
-                            // A checksum failure here only suppresses the RX event. The state
-                            // still moves to payload collection, unlike the TX side, which resets.
+                            // A checksum failure sends the parser back to hunting for 0x99, as on
+                            // the TX side.
                             if ((byte)(rxDataLen + rx_rw + 0x99) == bufferFromVci[dataVciToPtr])
                             {
                                 var Type = (byte)((rx_rw & 0x08) == 0 ? rx_rw : rx_rw & 0x07);
                                 OnNewRxData?.Invoke(Type);
+                            }
+                            else
+                            {
+                                parseStepRx = 0;
+                                break;
                             }
 
                             if (rx_rw != 0x80 && NeedToLog)
@@ -339,7 +344,7 @@ namespace VrdClassLib
                             {
                                 var Type = (byte)((rx_rw & 0x08) == 0 ? rx_rw : rx_rw & 0x07);
                                 parseData(rx_rw, dataLenRx, dataArrRx, out string packInterface, out string packData);
-                                diagDataLogger.AppendLog(PACK_SENDER.vci, Type, packInterface, packData);
+                                diagDataLogger?.AppendLog(PACK_SENDER.vci, Type, packInterface, packData);
                                 parseStepRx = 0;
                             }
 
@@ -439,9 +444,9 @@ namespace VrdClassLib
             else if (packType == 0x40)
             {
                 packInterface = "J1708 = ";
-                for (int i = 0; i < len - 1; i++)
+                for (int i = 0; i < len; i++)
                 {
-                    buf.Append(buffer[i + 1].ToString("X2") + " ");
+                    buf.Append(buffer[i].ToString("X2") + " ");
                 }
             }
 

@@ -85,6 +85,8 @@ namespace VrdClassLib
 					can2_12_13 = true;
 					j1708_no = true;
 				}
+				else
+					can2_no = true;
 			}
 			else
 				can2_no = true;

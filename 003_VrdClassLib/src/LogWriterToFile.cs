@@ -17,7 +17,7 @@ namespace VrdClassLib
         private StringBuilder sb0 = new StringBuilder(1048576);
         private StringBuilder sb1 = new StringBuilder(1048576);
         int sbNum = 0;
-        private bool writeReady = true;
+        private volatile bool writeReady = true;
 
 
         public void Start()
@@ -51,15 +51,18 @@ namespace VrdClassLib
             {
                 sb = sb1;
             }
-            // Busy-waits until a background write finishes, so the final flush cannot overlap it.
+            // Waits until a background write finishes, so the final flush cannot overlap it.
             while(!writeReady)
             {
+                System.Threading.Thread.Sleep(1);
             }
             try
             {
                 swriter.Write(sb.ToString());
             }
             catch { }
+            // What was written is not written again after the next Start.
+            sb.Clear();
             try
             {
                 swriter?.Close();
@@ -126,10 +129,14 @@ namespace VrdClassLib
         {
             try
             {
-                await swriter.WriteAsync(sb.ToString());
+                // The rest runs on a pool thread, so a Stop that waits on the caller's thread
+                // cannot block it.
+                await swriter.WriteAsync(sb.ToString()).ConfigureAwait(false);
             }
             catch
             {
+                // This write is over, so Stop does not wait for it.
+                writeReady = true;
                 Stop();
             }
             // Cleared only after the write completes, because the other buffer is in use
