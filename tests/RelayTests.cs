@@ -107,6 +107,8 @@ namespace Tests
         // As a caller does: the session starts once the adapter is connected.
         static DiagComportWorker startSession(SocatPair pair, List<bool> statuses, List<string> log)
         {
+            var commands = new List<string>();
+            pair.Device.Log = command => { lock (commands) commands.Add(command); };
             var comport = new DiagComportWorker();
             comport.LogMes = message => { lock (log) log.Add(message); };
             comport.OnConnectionStatusChanged += status =>
@@ -120,6 +122,10 @@ namespace Tests
             comport.SetComport(pair.PortPath);
             Assert.True(TestHelpers.WaitFor(() => comport.IsConnected));
             Assert.Equal(adapterSerial, comport.GetDeviceSerial());
+            // The adapter has the session start; its answer is read and the session runs before
+            // any traffic comes.
+            Assert.True(TestHelpers.WaitFor(() => { lock (commands) return commands.Contains("command 0x0B"); }));
+            Thread.Sleep(500);
             return comport;
         }
 
@@ -166,13 +172,8 @@ namespace Tests
         public void AdapterLostInASessionIsReportedOnce()
         {
             var pair = new SocatPair().WithDevice(adapterSerial);
-            var commands = new List<string>();
-            pair.Device.Log = command => { lock (commands) commands.Add(command); };
             var statuses = new List<bool>();
             var comport = startSession(pair, statuses, new List<string>());
-            Assert.True(TestHelpers.WaitFor(() => { lock (commands) return commands.Contains("command 0x0B"); }));
-            // The adapter's answer is read and the session runs.
-            Thread.Sleep(500);
 
             // The read fails and closes the port; the session loop then ends.
             pair.Dispose();
