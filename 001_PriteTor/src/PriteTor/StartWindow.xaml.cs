@@ -159,7 +159,7 @@ namespace PriteTor
                     StatusStr = StagesDescription[stage];
                     result = await Task.Run(() => model.UpdateFiles());
                 }
-            } catch { }
+            } catch { result = false; }
 
             dotsTimer.Stop();
             stageTimer.Stop();
