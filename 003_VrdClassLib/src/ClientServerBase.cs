@@ -152,14 +152,13 @@ namespace VrdClassLib
 
             try
             {
-                // Deadline in milliseconds: Ticks are 100 ns, so Ticks/10000 gives ms, and +10000
-                // allows 10 s overall. It is only checked between Receive calls, each of which can
-                // block up to ReceiveTimeout (5 s).
-                long dt = (DateTime.Now.Ticks / 10000L) + 10000;
+                // Deadline in milliseconds: +10000 allows 10 s overall. It is only checked between
+                // Receive calls, each of which can block up to ReceiveTimeout (5 s).
+                long dt = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + 10000;
 
                 do
                 {
-                    if ((DateTime.Now.Ticks / 10000L) >= dt)
+                    if (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond >= dt)
                         throw new Exception();
 
                     // Data buffer

@@ -272,13 +272,13 @@ namespace VrdClassLib
                                     timeDiff = pingAccumulator / 10;
                                 }
 
-                                time_now = (long)(DateTime.Now.Ticks / (decimal)10000);
+                                time_now = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                                 // Ping events are limited to one per second, while every sample is
                                 // still logged.
                                 if (time_now >= time_ping)
                                 {
                                     OnNewPingData?.Invoke((int)timeDiff);
-                                    time_ping = (long)(DateTime.Now.Ticks / (decimal)10000) + 1000;
+                                    time_ping = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + 1000;
                                 }
 
                                 parseStepTx = 0;

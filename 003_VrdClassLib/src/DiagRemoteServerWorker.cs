@@ -72,7 +72,7 @@ namespace VrdClassLib
             {
                 if (!isConnected)
                 {
-                    var time = (long)(DateTime.Now.Ticks / (decimal)10000);
+                    var time = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
                     if (time >= conenctionTimeout)
                     {

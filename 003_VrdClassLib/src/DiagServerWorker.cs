@@ -74,7 +74,7 @@ namespace VrdClassLib
             cancelToken = false;
             this.comportWorker = comportWorker;
             comportWorker.OnNewDataAvailable += NewDataFromComport;
-            conenctionTimeout = (long)(DateTime.Now.Ticks / (decimal)10000) + CONNECTION_TIMEOUT;
+            conenctionTimeout = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + CONNECTION_TIMEOUT;
 
             // A 5 ms tick wakes the session loop even when no data arrives, so ping timing and the
             // 5 ms send batching keep running.
@@ -107,7 +107,7 @@ namespace VrdClassLib
             tcpClient = null;
             // The deadline restarts before the loss shows in isConnected, which the timeout
             // checkers poll.
-            conenctionTimeout = (long)(DateTime.Now.Ticks / (decimal)10000) + CONNECTION_TIMEOUT;
+            conenctionTimeout = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + CONNECTION_TIMEOUT;
             isConnected = false;
             someEvent.Set();
 
@@ -147,8 +147,8 @@ namespace VrdClassLib
                     prepareSession();
 
                     // The first ping and keep-alive are held back 2.5 s after a session starts.
-                    pingTime = (long)(DateTime.Now.Ticks / (decimal)10000) + 2500;
-                    sendPingTime = (long)(DateTime.Now.Ticks / (decimal)10000) + 2500;
+                    pingTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + 2500;
+                    sendPingTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + 2500;
                     // A send or keep-alive lost with the last peer is not waited for.
                     isSendInProcess = pingFlag = false;
                     isConnected = true;
@@ -182,12 +182,12 @@ namespace VrdClassLib
                             }
 
                             if (TimeNewData == 0)
-                                TimeNewData = (long)(DateTime.Now.Ticks / (decimal)10000);
+                                TimeNewData = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
                             // Data is sent once 64 bytes are pending or 5 ms have passed since new
                             // data first arrived. Small writes are batched this way. Only one send
                             // is in flight at a time.
-                            if (timeout >= 64 || (long)(DateTime.Now.Ticks / (decimal)10000) >= TimeNewData + 5)
+                            if (timeout >= 64 || DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond >= TimeNewData + 5)
                             {
                                 isSendInProcess = true;
                                 tcpClient.BeginSend(comportWorker.DataFromVciBuffer, comportRxReadPointer, sendSize, SocketFlags.None, new AsyncCallback(SendCallback), tcpClient);
@@ -200,7 +200,7 @@ namespace VrdClassLib
                         // never overlap each other.
                         if (!pingFlag)
                         {
-                            var time = (long)(DateTime.Now.Ticks / (decimal)10000);
+                            var time = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                             if (time >= pingTime)
                             {
                                 pingFlag = true;
@@ -209,7 +209,7 @@ namespace VrdClassLib
                                 {
                                     var pingCmd = DeviceCMD.Get_CMD_PING_Array(DateTime.Now);
                                     tcpClient.BeginSend(pingCmd, 0, pingCmd.Length, SocketFlags.None, new AsyncCallback(SendPingCallback), tcpClient);
-                                    sendPingTime = (long)(DateTime.Now.Ticks / (decimal)10000) + PING_TIME;
+                                    sendPingTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + PING_TIME;
                                 }
                                 else
                                 {
@@ -217,7 +217,7 @@ namespace VrdClassLib
                                     tcpClient.BeginSend(zero, 0, 1, SocketFlags.None, new AsyncCallback(SendPingCallback), tcpClient);
                                 }
 
-                                pingTime = (long)(DateTime.Now.Ticks / (decimal)10000) + ZERO_TIME;
+                                pingTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + ZERO_TIME;
                             }
                         }
 
@@ -245,9 +245,9 @@ namespace VrdClassLib
 
                     // After a lost session, the connection timeout restarts and there is a 250 ms
                     // pause before the next prepareSession. The pause ends early on cancel.
-                    var postTime = (long)(DateTime.Now.Ticks / (decimal)10000) + 250;
+                    var postTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + 250;
 
-                    while ((long)(DateTime.Now.Ticks / (decimal)10000) < postTime)
+                    while (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond < postTime)
                     {
                         if (cancelToken) return;
                         System.Threading.Thread.Sleep(10);
@@ -367,7 +367,7 @@ namespace VrdClassLib
 
             if (TimeNewData == 0)
             {
-                TimeNewData = (long)(DateTime.Now.Ticks / (decimal)10000);
+                TimeNewData = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             }
         }
 
