@@ -45,8 +45,8 @@ namespace VrdClassLib
         /// Static, so every worker instance shares one wake-up event. Stop on one instance also
         /// wakes the others.
         /// </summary>
-        private static ManualResetEvent someEvent = new ManualResetEvent(false);
-        private Timer someEventTimer;
+        private static ManualResetEvent wakeUpEvent = new ManualResetEvent(false);
+        private Timer wakeUpTimer;
 
         protected long conenctionTimeout;
         private long TimeNewData;
@@ -66,7 +66,7 @@ namespace VrdClassLib
 
             cancelToken = true;
             isConnected = false;
-            someEvent.Set();
+            wakeUpEvent.Set();
         }
 
         protected void start(DiagComportWorker comportWorker)
@@ -78,7 +78,7 @@ namespace VrdClassLib
 
             // A 5 ms tick wakes the session loop even when no data arrives, so ping timing and the
             // 5 ms send batching keep running.
-            someEventTimer = new Timer(SomeEventTimer_Tick, null, 0, 5);
+            wakeUpTimer = new Timer(WakeUpTimer_Tick, null, 0, 5);
 
             if (NEED_TO_LOG)
             {
@@ -109,7 +109,7 @@ namespace VrdClassLib
             // checkers poll.
             conenctionTimeout = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond + CONNECTION_TIMEOUT;
             isConnected = false;
-            someEvent.Set();
+            wakeUpEvent.Set();
 
             onConnectionStatusChanged?.Invoke(false);
         }
@@ -159,7 +159,7 @@ namespace VrdClassLib
 
                     while (!cancelToken && isConnected)
                     {
-                        someEvent.Reset();
+                        wakeUpEvent.Reset();
 
                         if (!isSendInProcess && comportRxReadPointer != comportWorker.DataFromVciPointer)
                         {
@@ -221,7 +221,7 @@ namespace VrdClassLib
                             }
                         }
 
-                        someEvent.WaitOne();
+                        wakeUpEvent.WaitOne();
                     }
 
                     // The stop command is sent three times before shutdown. Any send error is
@@ -340,7 +340,7 @@ namespace VrdClassLib
                 comportRxReadPointer = 0;
 
             isSendInProcess = false;
-            someEvent.Set();
+            wakeUpEvent.Set();
         }
 
         private void SendPingCallback(IAsyncResult ar)
@@ -363,7 +363,7 @@ namespace VrdClassLib
 
         private void NewDataFromComport()
         {
-            someEvent.Set();
+            wakeUpEvent.Set();
 
             if (TimeNewData == 0)
             {
@@ -371,15 +371,15 @@ namespace VrdClassLib
             }
         }
 
-        private void SomeEventTimer_Tick(object obj)
+        private void WakeUpTimer_Tick(object obj)
         {
             if (cancelToken)
             {
-                someEventTimer.Change(-1, -1);
+                wakeUpTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 return;
             }
 
-            someEvent.Set();
+            wakeUpEvent.Set();
         }
 
         /// <summary>
