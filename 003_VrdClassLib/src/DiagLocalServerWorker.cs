@@ -93,7 +93,7 @@ namespace VrdClassLib
             {
                 // If the peer closes, Receive returns 0: the peer is lost, and the session loop
                 // closes it and waits for the next connection.
-                int count = tcpClient.Receive(comportWorker.DataFromVehBuffer, recieved, 13 - recieved, SocketFlags.None);
+                int count = tcpClient.Receive(comportWorker.DataFromVehBuffer, recieved, toRecieve - recieved, SocketFlags.None);
                 if (count == 0)
                     throw new Exception();
                 recieved += count;
