@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace VrdClassLib
 {
-    //VRD device conectedPort worker
+    //VRD device comport worker
     public class DiagComportWorker : DiagDataBuffers
     {
         /// <summary>
@@ -109,7 +109,7 @@ namespace VrdClassLib
                 {
                     if (!string.IsNullOrEmpty(comportToConnect))
                     {
-                        string foundPort = string.Copy(comportToConnect);
+                        string foundPort = comportToConnect;
                         logMessage("Try to connect to " + foundPort);
                         string serialnum;
                         if (deviceComportWorker.ConnectDevice(foundPort, Buflen) && deviceComportWorker.GetSerial(out serialnum))
