@@ -124,7 +124,7 @@ namespace PriteTor
                         if (rcvArr[a] == 13) state = 1;
                         break;
                     case 1:
-                        if (rcvArr[a] == 10) return a = a - 1;
+                        if (rcvArr[a] == 10) return a - 1;
                         state = 0;
                         break;
                 }
