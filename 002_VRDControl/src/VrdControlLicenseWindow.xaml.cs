@@ -1,4 +1,3 @@
-using mscorlib = global::System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
